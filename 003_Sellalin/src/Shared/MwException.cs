@@ -1,9 +1,35 @@
 using System;
 using System.Text;
-using Microsoft.Exchange.Data.Directory.SystemConfiguration;
 
 namespace Sellalin.Shared
 {
+  /// <summary>
+  /// Base of the add-on's own exceptions; the print pages send these to their error page.
+  /// </summary>
+  [Serializable]
+  public class MwException : Exception
+  {
+    public MwException() : base()
+    {
+    }
+
+    public MwException(String message) : base(message)
+    {
+    }
+
+    public MwException(String message, Exception innerException) :
+        base(message, innerException)
+    {
+    }
+
+    protected MwException(
+        System.Runtime.Serialization.SerializationInfo info,
+        System.Runtime.Serialization.StreamingContext context) :
+        base(info, context)
+    {
+    }
+  }
+
   /// <summary>
   /// The error page reports this type with the ErrorRetrieveResource text and logs it at MIN level.
   /// </summary>
