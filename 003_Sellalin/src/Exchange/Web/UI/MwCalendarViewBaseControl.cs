@@ -176,6 +176,8 @@ namespace Sellalin.Exchange.Web.UI
                     LoadWorkWeekMode();
                     break;
                 case ViewType.Week:
+                case ViewType.Week1Column:
+                case ViewType.Week2Column:
                             LoadWeekMode();
                     break;
                 default:
