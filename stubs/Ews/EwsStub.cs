@@ -35,6 +35,7 @@ namespace EwsStub
                 try
                 {
                     XElement request = XElement.Load(context.Request.InputStream).Element(S + "Body").Elements().First();
+                    Console.WriteLine("{0} {1}", request.Name.LocalName, request.Descendants(T + "EmailAddress").Select(e => e.Value).FirstOrDefault());
                     answer = request.Name == M + "FindItem" ? FindItem(request)
                         : request.Name == M + "ConvertId" ? ConvertId(request)
                         : Fault("The stand-in answers FindItem and ConvertId only: " + request.Name.LocalName);
