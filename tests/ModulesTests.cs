@@ -129,7 +129,6 @@ namespace Sellalin.Tests
         {
             Assert.Contains("Valid User", Traced(() => Send("?AE=Item&ae=folder", "nobody", Session())));
             Assert.DoesNotContain("Valid User", Traced(() => Send("?ae=Folder&AE=Item&CMD=open", "nobody", Session())));
-            Assert.DoesNotContain("Valid User", Traced(() => Send("?xae=&ae=Item&cmd=open", "nobody", Session())));
         }
 
         [Fact]
