@@ -176,7 +176,7 @@ namespace Sellalin.Web.UI
                             TableCell cell = AddCell(row, "mwDVItem", null);
                             cell.RowSpan = covering.EndSlot - covering.FirstSlot;
                             cell.Height = Unit.Pixel(cell.RowSpan * SlotHeight);
-                            RenderItem(cell, covering.Item, VisibleDate.AddDays(d).AddMinutes(s * intervalMin) != covering.Item.Start);
+                            RenderItem(cell, covering.Item, slotStart.AddDays(d) != covering.Item.Start);
                         }
                     }
                 }
@@ -276,6 +276,7 @@ namespace Sellalin.Web.UI
                 table.Rows.Add(captionRow);
             }
             int rows = (7 + Columns - 1) / Columns;
+            DateTime firstDate = FirstDate;
             for (int r = 0; r < rows; r++)
             {
                 TableRow row = new TableRow();
@@ -287,7 +288,7 @@ namespace Sellalin.Web.UI
                         AddCell(row, "mwWVDayHdr", null).ColumnSpan = 2;
                         continue;
                     }
-                    DateTime date = FirstDate.AddDays(index);
+                    DateTime date = firstDate.AddDays(index);
                     AddCell(row, "mwWVDayHdr", date.ToString("dddd d", CultureInfo.CurrentCulture));
                     TableCell cell = AddCell(row, "mwWVDay", null);
                     cell.Width = Unit.Percentage(100 / Columns);
