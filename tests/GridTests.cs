@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 using static Sellalin.Tests.SiteClient;
 
@@ -15,12 +14,12 @@ namespace Sellalin.Tests
 
         private static string[] Cells(string page, string cssClass)
         {
-            return Regex.Matches(page, "<td class=\"" + cssClass + "\"[^>]*>(.*?)</td>").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
+            return Matches(page, "<td class=\"" + cssClass + "\"[^>]*>(.*?)</td>");
         }
 
         private static string[] Days(string page)
         {
-            return Regex.Matches(page, "<tr class=\"mwGridDay\"><td colspan=\"\\d\">\\w+, (\\d+) March 2024</td>").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
+            return Matches(page, "<tr class=\"mwGridDay\"><td colspan=\"\\d\">\\w+, (\\d+) March 2024</td>");
         }
 
         [Fact]

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -63,6 +65,12 @@ namespace Sellalin.Tests
                 stream.Seek(before, SeekOrigin.Begin);
                 return new StreamReader(stream).ReadToEnd();
             }
+        }
+
+        /// <summary>The first group of each match of the pattern in the page.</summary>
+        public static string[] Matches(string page, string pattern)
+        {
+            return Regex.Matches(page, pattern).Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
         }
 
         public static string Field(string page, string name)

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 using static Sellalin.Tests.SiteClient;
@@ -27,11 +26,6 @@ namespace Sellalin.Tests
             {
                 return image.Size;
             }
-        }
-
-        private static string[] Matches(string page, string pattern)
-        {
-            return Regex.Matches(page, pattern).Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
         }
 
         [Fact]
