@@ -117,6 +117,10 @@ namespace Sellalin.Exchange.Web.UI.Print
       base.Render(writer);
     }
 
+    // Mono's libgdiplus lays out text through pango, which is not safe when two threads draw
+    // text at once, so the error images are drawn one request at a time.
+    private static readonly object drawLock = new object();
+
     /// <summary>
     /// The width comes from settings and the height is fixed at 39 px. The icon sits at (2,2), the
     /// 14 pt heading at (50,2) and the 10 pt detail at (50,24), so text starts to the right of the
@@ -127,6 +131,7 @@ namespace Sellalin.Exchange.Web.UI.Print
       Shared.Utils.LogUtil.Log(Logging.LoggingLevel.FULL, "MwCalendarPrintError.BuilErrorImage", "method start");
 
       Bitmap ret = new Bitmap(MwCalendarPrintSettings.Settings.RenderImgWidth, 39);
+      lock (drawLock)
       using (Graphics gr = Graphics.FromImage(ret))
       {
         gr.Clear(Color.White);
