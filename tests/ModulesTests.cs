@@ -95,6 +95,9 @@ namespace Sellalin.Tests
                 Assert.Contains("[MwModule] Added to cache, value: Pacific Standard Time", saved);
             }
             Assert.DoesNotContain("Valid User", Traced(() => Send("?ae=Options&cmd=Regional", "www-data", cookie)));
+            string changed = Traced(() => Send("?ae=Options&cmd=Regional", "www-data", cookie, method: "POST", form: "timeZone=UTC"));
+            Assert.Contains("[MwModule] Added to cache, value: UTC", changed);
+            Assert.Contains("[MwModule] Cached Time Zone is: UTC", Traced(() => Send("?ae=Calendar&cmd=contents", "www-data", cookie)));
         }
 
         [Fact]

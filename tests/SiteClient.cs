@@ -30,7 +30,7 @@ namespace Sellalin.Tests
             return dir;
         }
 
-        public static HttpResponseMessage Send(string pathAndQuery, string user = null, string cookie = null, string header = null, string method = "GET")
+        public static HttpResponseMessage Send(string pathAndQuery, string user = null, string cookie = null, string header = null, string method = "GET", string form = null)
         {
             HttpRequestMessage request = new HttpRequestMessage(new HttpMethod(method), Url + pathAndQuery);
             if (user != null)
@@ -45,6 +45,10 @@ namespace Sellalin.Tests
             {
                 string[] nameValue = header.Split(new[] { ": " }, 2, StringSplitOptions.None);
                 request.Headers.Add(nameValue[0], nameValue[1]);
+            }
+            if (form != null)
+            {
+                request.Content = new StringContent(form, Encoding.UTF8, "application/x-www-form-urlencoded");
             }
             return client.SendAsync(request).Result;
         }

@@ -11,9 +11,10 @@ namespace Sellalin.Common.Filters
 {
     /// <summary>
     /// Runs in two places in the pipeline. After authorization it reads, refreshes or forwards the
-    /// user's time zone; at end of request it caches a zone forwarded in the X-MWTz header or the
-    /// deferred server-zone fallback. All failures are caught and written to the event log, so the
-    /// request itself is never failed by this module.
+    /// user's time zone; at end of request it caches a zone forwarded in the X-MWTz header, the
+    /// deferred server-zone fallback or the zone that a regional-options save left. All failures
+    /// are caught and written to the event log, so the request itself is never failed by this
+    /// module.
     /// </summary>
     public class MwModule : IHttpModule
     {
@@ -25,6 +26,10 @@ namespace Sellalin.Common.Filters
         /// process-wide.
         /// </summary>
         private static long lastComFailedTicks = 0;
+        /// <summary>
+        /// Made at the first cache call and kept for this module's later requests.
+        /// </summary>
+        private COMCache comCache;
         #endregion
 
         #region Ctor
@@ -173,19 +178,23 @@ namespace Sellalin.Common.Filters
                             if (GetUserAndSessionId(application, out userName, out sessionId))
                             {
                                 string timeZone = string.Empty;
-                                // A cacheTimeZone request skips the cache read, so timeZone stays
-                                // empty and the zone is always re-read from the user options and
-                                // re-cached. This is how a regional-options save replaces a stale
-                                // cached zone.
+                                // A cacheTimeZone request skips the cache read. The regional-options
+                                // save runs later in this request, so flag 2 defers re-reading the
+                                // zone from the user options and re-caching it to EndRequest. This
+                                // is how a save replaces a stale cached zone.
                                 if (fetchTimeZone || checkCache)
                                 {
                                     timeZone = GetCachedTimeZone(application, userName, sessionId);
                                     Trace.WriteLineIf(traceSwitch.TraceVerbose, String.Format("[MwModule] Cached Time Zone is: {0}", timeZone));
                                 }
+                                else
+                                {
+                                    application.Context.Items.Add("MWModuleTZFlags", 2);
+                                }
                                 // An empty cached value counts as a miss. It also covers a
                                 // silenced COM error in GetCachedTimeZone, which returns an empty
                                 // string.
-                                if (string.IsNullOrEmpty(timeZone))
+                                if (string.IsNullOrEmpty(timeZone) && !cacheTimeZone)
                                 {
                                     timeZone = GetUserContextTimeZone(usrCtx);
                                     AddToTimeZoneCache(application, userName, sessionId, timeZone);
@@ -242,14 +251,16 @@ namespace Sellalin.Common.Filters
                     // and nothing is cached.
                     if (Int32.TryParse(Convert.ToString(application.Context.Items["MWModuleTZFlags"]), out stage))
                     {
-                        if (1 == stage)
+                        // 1: the server's local zone; 2: the zone that a regional-options save left
+                        // in the user options.
+                        if (1 == stage || 2 == stage)
                         {
                             string userName;
                             string sessionId;
                             if (GetUserAndSessionId(application, out userName, out sessionId))
                             {
                                 AddToTimeZoneCache(application, userName, sessionId,
-                                    System.TimeZone.CurrentTimeZone.StandardName);
+                                    1 == stage ? System.TimeZone.CurrentTimeZone.StandardName : GetUserContextTimeZone(GetUserContext()));
                             }
                         }
                     }
@@ -375,8 +386,7 @@ namespace Sellalin.Common.Filters
             Trace.WriteLineIf(traceSwitch.TraceVerbose,
                    String.Format("[MwModule::GetCachedTimeZone] start, username: {0}, session id: {1}", userName, sessionId));
             string tz = string.Empty;
-            // A new COM cache object is created per call. No instance is kept between requests.
-            COMCache cache = new COMCache();
+            COMCache cache = comCache ?? (comCache = new COMCache());
             string outValue = string.Empty;
             try
             {
@@ -418,7 +428,7 @@ namespace Sellalin.Common.Filters
             Trace.WriteLineIf(traceSwitch.TraceVerbose,
                    String.Format("[MwModule::AddToTimeZoneCache] start, username: {0}, session id: {1}", userName, sessionId));
 
-            COMCache cache = new COMCache();
+            COMCache cache = comCache ?? (comCache = new COMCache());
             cache.Add3(userName, sessionId, "TimeZone", tz, "ADUserConfig");
 
             Trace.WriteLineIf(traceSwitch.TraceVerbose,

@@ -1,5 +1,6 @@
 // Stand-in for the OWA host's own pages and for IIS Windows sign-in. OwaStubPage answers OWA's own
-// requests with the signed-in user's context, where the modules' effects show. SignInModule signs
+// requests with the signed-in user's context, where the modules' effects show, and saves a POSTed
+// "timeZone" field into the user's options, as a regional-options save does. SignInModule signs
 // each request in as the local account named by a Basic Authorization header, else as web.config's
 // appSetting "OwaStub.DefaultAccount", with no password check.
 using System;
@@ -43,6 +44,10 @@ namespace Microsoft.Exchange.Clients.Owa
         {
             OwaContext owaContext = OwaContext.Get(context);
             UserContext userContext = owaContext.UserContext;
+            if (userContext != null && "POST" == context.Request.HttpMethod && context.Request.Form["timeZone"] != null)
+            {
+                userContext.UserOptions.TimeZone = context.Request.Form["timeZone"];
+            }
             context.Response.ContentType = "text/html";
             StringBuilder sb = new StringBuilder("<html><head><title>Outlook Web Access</title></head><body><dl>");
             Add(sb, "User", context.User.Identity.Name);
