@@ -74,7 +74,7 @@ namespace Sellalin.Tests
         [InlineData(ViewType.WorkWeek, "2024-03-10T23:00", "2024-03-15T23:00")]
         [InlineData(ViewType.Week, "2024-03-10T23:00", "2024-03-17T23:00")]
         [InlineData(ViewType.Week2Column, "2024-03-10T23:00", "2024-03-17T23:00")]
-        [InlineData(ViewType.Month, "2024-02-26T00:00", "2024-04-08T00:00")]
+        [InlineData(ViewType.Month, "2024-02-25T23:00", "2024-04-07T23:00")]
         public void ViewRangesForADateAndWeekStart(ViewType mode, string start, string end)
         {
             Control control = Make<Control>(mode);

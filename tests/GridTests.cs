@@ -64,6 +64,7 @@ namespace Sellalin.Tests
         {
             string[] subjects = Cells(Grid("mwpvt=ww&yr=2024&mn=3&dy=13&id=U3x3ZWJkYXRhQGV4YW1wbGUuY29tfGNhbGVuZGFy"), "mwGridSubj");
             Assert.Equal(new[] { "Shared planning session", "Design review" }, subjects);
+            Assert.Equal("Project review", Cells(Grid("mwpvt=ww&yr=2024&mn=3&dy=13&id=bogus"), "mwGridSubj").First());
         }
 
         [Fact]
@@ -83,9 +84,9 @@ namespace Sellalin.Tests
             string page = Grid("yr=2023&mn=2&dy=30");
             Assert.Contains("<span id=\"lblError\">The print request has invalid parameters.</span>", page);
             Assert.Contains("<span id=\"lblErrorDetail\">Date</span>", page);
-            page = Grid("mwpvt=d&id=bogus");
+            page = Grid("mwpvt=d&id=U3x3ZWJkYXRhQGV4YW1wbGUuY29tfGluYm94");
             Assert.Contains("<span id=\"lblError\">The calendar could not be retrieved from the server.</span>", page);
-            Assert.Contains("<span id=\"lblErrorDetail\">Id is malformed.</span>", page);
+            Assert.Contains("<span id=\"lblErrorDetail\">The specified folder could not be found in the store.</span>", page);
         }
     }
 }

@@ -90,5 +90,28 @@ namespace Sellalin.Tests
             Assert.DoesNotContain("a detail", text);
             Assert.DoesNotContain("Type:", text);
         }
+
+        private static void LogAndCountWithoutTheLoggingContainer()
+        {
+            LogUtil.Log(LoggingLevel.ERROR, "src", "an error");
+            Assert.False(Sellalin.Exchange.Web.UI.Print.PrintPerformanceCounters.PerformanceCountersInitialized);
+        }
+
+        [Fact]
+        public void WithoutTheLoggingContainerLoggingDoesNotThrowAndTheCountersStillLoad()
+        {
+            string config = Path.Combine(Path.GetTempPath(), "no-unity.config");
+            File.WriteAllText(config, "<configuration/>");
+            AppDomain domain = AppDomain.CreateDomain("no-unity", null,
+                new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            try
+            {
+                domain.DoCallBack(LogAndCountWithoutTheLoggingContainer);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
     }
 }

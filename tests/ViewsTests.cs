@@ -61,10 +61,14 @@ namespace Sellalin.Tests
             Assert.StartsWith("<td class=\"mwWVDayHdr\">Monday 11</td>", rows[0]);
             Assert.EndsWith("<td class=\"mwWVDayHdr\">Friday 15</td>", rows[0]);
             Assert.Contains("title=\"22:00-02:00 Server maintenance\"", week);
+            Assert.Contains("15:00-16:00 (No subject)</a>", week);
+            Assert.Contains("onClkD(2024,3,6);\" href=\"#\">&lt;</a>&#160;&#160;&#160;March 11 - March 17&#160;&#160;&#160;<a class=\"mwCVNav\" onclick=\"return onClkD(2024,3,20);", week);
             string month = Html("mwpvt=m&yr=2024&mn=3&dy=13");
             Assert.Contains("<div class=\"mwMVEvtTxt\">09:15 Customer call with a rather...</div>", month);
             Assert.Matches("<span>[^<]*March[^<]*</span>", month);
             Assert.Contains("<div class=\"mwMVEvtTxt\"> Company holiday</div>", month);
+            Assert.Contains("<div class=\"mwMVEvtTxt\">15:00 (No subject)</div>", month);
+            Assert.Contains("<div class=\"mwMVEvtTxt\">09:15 Customer call with a rather...</div>", Html("mwpvt=m&yr=2024&mn=3&dy=1"));
         }
 
         [Fact]

@@ -161,7 +161,7 @@ namespace EwsStub
             string organizer = (string)item.Attribute("organizer");
             return new XElement(T + "CalendarItem",
                 new XElement(T + "ItemId", new XAttribute("Id", MakeId("EwsId", smtp, (string)item.Attribute("id"))), new XAttribute("ChangeKey", "CK")),
-                field("Subject", ""),
+                item.Attribute("subject") == null ? null : field("Subject", null),
                 field("Sensitivity", "Normal"),
                 field("HasAttachments", "false"),
                 withBody ? new XElement(T + "ExtendedProperty", new XElement(T + "ExtendedFieldURI", new XAttribute("PropertyTag", "0x1000"), new XAttribute("PropertyType", "String")),

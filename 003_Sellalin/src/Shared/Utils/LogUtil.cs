@@ -33,8 +33,8 @@ namespace Sellalin.Shared.Utils
     public class LogUtil
     {
         /// <summary>
-        /// If resolution fails, the failure goes to the Windows event log and m_log stays null. Any
-        /// later Log call would then throw NullReferenceException.
+        /// If resolution fails, the failure goes to the Windows event log and m_log stays null. Later
+        /// Log calls then write nothing.
         /// </summary>
         static LogUtil()
         {
@@ -98,7 +98,7 @@ namespace Sellalin.Shared.Utils
         /// </summary>
         public static void LogXmlSerializedObject(LoggingLevel level, string src, object o)
         {
-            if (m_log.IsLogLevelEnabled(level))
+            if (m_log != null && m_log.IsLogLevelEnabled(level))
             {
                 Log(level, src, string.Format(System.Globalization.CultureInfo.CurrentCulture, "Type: {0}, value: {1}", o.GetType(), serializeToXml(o.GetType(), o)));
             }
@@ -106,7 +106,7 @@ namespace Sellalin.Shared.Utils
 
         public static void Log(LoggingLevel level, string src, object msg)
         {
-            if (m_log.IsLogLevelEnabled(level))
+            if (m_log != null && m_log.IsLogLevelEnabled(level))
             {
                 m_log.Log(level, string.Format(System.Globalization.CultureInfo.CurrentCulture, "[{0}] {1}", src, msg));
             }
@@ -114,7 +114,7 @@ namespace Sellalin.Shared.Utils
 
         public static void Log(LoggingLevel level, Exception ex)
         {
-            if (m_log.IsLogLevelEnabled(level))
+            if (m_log != null && m_log.IsLogLevelEnabled(level))
             {
                 // ex.Source is used as the source tag and may be null, in which case the tag shows
                 // as "[]".
@@ -124,7 +124,7 @@ namespace Sellalin.Shared.Utils
 
         public static void Log(LoggingLevel level, string src, object msg, Exception ex)
         {
-            if (m_log.IsLogLevelEnabled(level))
+            if (m_log != null && m_log.IsLogLevelEnabled(level))
             {
                 m_log.Log(level, string.Format(System.Globalization.CultureInfo.CurrentCulture, "[{0}] {1}", src, msg), ex);
             }

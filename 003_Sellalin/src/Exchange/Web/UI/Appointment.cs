@@ -127,9 +127,9 @@ namespace Sellalin.Exchange.Web.UI
     // portion of this appointment that lies within this day
     public AppointmentDailyPortion Portion( DateTime day )
     {
-      // Returns null when the item starts at or after the next midnight. Otherwise the result is
-      // clamped to [dayStart, dayEnd). For an item from 22:00 Mon to 02:00 Tue with day = Tue, the
-      // portion is 00:00 to 02:00 Tue.
+      // Returns null when the item starts at or after the next midnight, or ends before this day's
+      // midnight. Otherwise the result is clamped to [dayStart, dayEnd). For an item from 22:00 Mon
+      // to 02:00 Tue with day = Tue, the portion is 00:00 to 02:00 Tue.
       AppointmentDailyPortion result = null;
       DateTime startPortion;
       DateTime endPortion;
@@ -138,7 +138,7 @@ namespace Sellalin.Exchange.Web.UI
       DateTime dayStart = new DateTime( day.Year, day.Month, day.Day );
       DateTime dayEnd = dayStart.AddDays( 1 );
 
-      if( Start < dayEnd )
+      if( Start < dayEnd && End >= dayStart )
       {
         if( Start >= dayStart && Start < dayEnd )
         {

@@ -205,7 +205,7 @@ namespace Sellalin.Exchange.Web.UI
 
         protected virtual void LoadMonthMode()
         {
-            StartUtc = GetFirstDayOfWeekDate(new DateTime(selectedUtc.Year, selectedUtc.Month, 1), FirstDayOfWeek);
+            StartUtc = TimeZoneInfo.ConvertTimeZoneToUtc(GetFirstDayOfWeekDate(new DateTime(SelectedLocalDate.Year, SelectedLocalDate.Month, 1), FirstDayOfWeek), this.Tz);
             EndUtc = StartUtc.AddDays(42);
         }
 
@@ -267,12 +267,14 @@ namespace Sellalin.Exchange.Web.UI
                     if (itemResultMessage == null)
                     {
                         returnValue = false;
+                        n++;
                         continue;
                     }
 
                     if (itemResultMessage.ResponseClass != ResponseClassType.Success)
                     {
                         returnValue = false;
+                        n++;
                         continue;
                     }
 
@@ -665,7 +667,7 @@ namespace Sellalin.Exchange.Web.UI
                     if (itemResultMessage == null)
                     {
                         Sellalin.Shared.Utils.LogUtil.Log(LoggingLevel.Debug, "MwCalendarViewBaseControl.ConvertId", string.Format("Error!: Response is null", i));
-                        result[i] = "Response is null";
+                        result[i] = null;
                     }
                     else if (itemResultMessage.ResponseClass == ResponseClassType.Success)
                     {
@@ -678,12 +680,12 @@ namespace Sellalin.Exchange.Web.UI
                     else if (itemResultMessage.ResponseClass == ResponseClassType.Error)
                     {
                         Sellalin.Shared.Utils.LogUtil.Log(LoggingLevel.Debug, "MwCalendarViewBaseControl.ConvertId", string.Format("Error!: {0}", itemResultMessage.ResponseCode));
-                        result[i] = itemResultMessage.ResponseCode.ToString();
+                        result[i] = null;
                     }
                     else
                     {
                         Sellalin.Shared.Utils.LogUtil.Log(LoggingLevel.Debug, "MwCalendarViewBaseControl.ConvertId", string.Format("Error!: {0}", itemResultMessage.ResponseCode));
-                        result[i] = itemResultMessage.ResponseCode.ToString();
+                        result[i] = null;
                     }
                 }
             }

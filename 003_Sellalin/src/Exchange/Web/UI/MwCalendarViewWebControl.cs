@@ -212,12 +212,13 @@ namespace Sellalin.Exchange.Web.UI
                     ScheduleWeekView2.FirstDayOfWeek = (System.Web.UI.WebControls.FirstDayOfWeek)FirstDayOfWeek.Value;
                     ScheduleWeekView2.VisibleDate = TimeZoneInfo.ConvertUtcToTimeZone(SelectedUtc, Tz);
                     ScheduleWeekView2.TodaysDate = convToday;
-                    // The nav anchors carry a fixed onClkD date whatever week is shown. The range
-                    // text formats StartUtc and EndUtc without a time-zone conversion.
+                    // The nav anchors page by a week from the shown date. The range text is the
+                    // shown week's first and last day.
                     ScheduleWeekView2.Caption = string.Format(CultureInfo.InvariantCulture,
-                                                              "<a class=\"mwCVNav\" onclick=\"return onClkD(2008,4,11);\" href=\"{0}\">&lt;</a>&#160;&#160;&#160;{1} - {2}&#160;&#160;&#160;<a class=\"mwCVNav\" onclick=\"return onClkD(2008,4,11);\" href=\"{3}\">&gt;</a>",
-                                                              "#", StartUtc.ToString(DateTimeFormatInfo.CurrentInfo.MonthDayPattern),
-                                                              EndUtc.ToString(DateTimeFormatInfo.CurrentInfo.MonthDayPattern), "#");
+                                                              "<a class=\"mwCVNav\" onclick=\"return onClkD({4:yyyy,M,d});\" href=\"{0}\">&lt;</a>&#160;&#160;&#160;{1} - {2}&#160;&#160;&#160;<a class=\"mwCVNav\" onclick=\"return onClkD({5:yyyy,M,d});\" href=\"{3}\">&gt;</a>",
+                                                              "#", ScheduleWeekView2.FirstDate.ToString(DateTimeFormatInfo.CurrentInfo.MonthDayPattern),
+                                                              ScheduleWeekView2.FirstDate.AddDays(6).ToString(DateTimeFormatInfo.CurrentInfo.MonthDayPattern), "#",
+                                                              ScheduleWeekView2.VisibleDate.AddDays(-7), ScheduleWeekView2.VisibleDate.AddDays(7));
 
                     ScheduleWeekView2.DayRender += new DayScheduleRenderEventHandler(week_DayRender);
                     _activeView = ScheduleWeekView2;
@@ -232,10 +233,10 @@ namespace Sellalin.Exchange.Web.UI
                     ScheduleWeekView1.VisibleDate = TimeZoneInfo.ConvertUtcToTimeZone(SelectedUtc, Tz);
                     ScheduleWeekView1.TodaysDate = convToday;
                     ScheduleWeekView1.Caption = string.Format(CultureInfo.InvariantCulture,
-                                                              "<a class=\"mwCVNav\" onclick=\"return onClkD(2008,4,11);\" href=\"{0}\">&lt;</a>&#160;&#160;&#160;{1} - {2}&#160;&#160;&#160;<a class=\"mwCVNav\" onclick=\"return onClkD(2008,4,11);\" href=\"{3}\">&gt;</a>",
-                                                              "#", StartUtc.ToString(DateTimeFormatInfo.CurrentInfo.MonthDayPattern),
-                                                              EndUtc.ToString(DateTimeFormatInfo.CurrentInfo.MonthDayPattern),
-                                                              "#");
+                                                              "<a class=\"mwCVNav\" onclick=\"return onClkD({4:yyyy,M,d});\" href=\"{0}\">&lt;</a>&#160;&#160;&#160;{1} - {2}&#160;&#160;&#160;<a class=\"mwCVNav\" onclick=\"return onClkD({5:yyyy,M,d});\" href=\"{3}\">&gt;</a>",
+                                                              "#", ScheduleWeekView1.FirstDate.ToString(DateTimeFormatInfo.CurrentInfo.MonthDayPattern),
+                                                              ScheduleWeekView1.FirstDate.AddDays(6).ToString(DateTimeFormatInfo.CurrentInfo.MonthDayPattern),
+                                                              "#", ScheduleWeekView1.VisibleDate.AddDays(-7), ScheduleWeekView1.VisibleDate.AddDays(7));
 
                     ScheduleWeekView1.DayRender += new DayScheduleRenderEventHandler(week_DayRender);
                     _activeView = ScheduleWeekView1;
@@ -402,7 +403,7 @@ namespace Sellalin.Exchange.Web.UI
                     foreach (ScheduleItem item in e.ScheduleItems)
                     {
                         string status = "mwEvtStBusy";
-                        string name = Server.HtmlEncode(item.Name);
+                        string name = String.IsNullOrEmpty(item.Name) ? UntitledAppointment : item.Name;
 
                         // The format string has no placeholders, so the class arguments are
                         // ignored and every row is a plain <tr>.
@@ -412,8 +413,8 @@ namespace Sellalin.Exchange.Web.UI
 
                         // Server.HtmlEncode("{5}") encodes only the literal placeholder. The
                         // subject in argument 5 is already encoded and is cut to 27 characters
-                        // plus "...", e.g. a 40-character name shows 27 chars and "...". A null
-                        // Name would throw on .Length.
+                        // plus "...", e.g. a 40-character name shows 27 chars and "...". An item
+                        // without a subject shows UntitledAppointment, as in the day view.
                         sb.AppendFormat("<td class=\"mwWVEvtTdBd\" width=\"100%\"/>"
                                     + "<a href=\"{0}\""
                                     + " title=\"{2}-{3} {4}\""
@@ -429,8 +430,8 @@ namespace Sellalin.Exchange.Web.UI
 
                             item.Start.ToString(TimeFormat),
                             item.End.ToString(TimeFormat),
-                            Server.HtmlEncode(item.Name),
-                            Server.HtmlEncode(item.Name.Length > 27 ? item.Name.Substring(0, 27) + "..." : item.Name)
+                            Server.HtmlEncode(name),
+                            Server.HtmlEncode(name.Length > 27 ? name.Substring(0, 27) + "..." : name)
                             );
                         sb.Append("</tr>");
                     }
@@ -475,6 +476,7 @@ namespace Sellalin.Exchange.Web.UI
                     foreach (ScheduleItem item in e.ScheduleItems)
                     {
                         string status = "mwEvtStBusy";
+                        string name = String.IsNullOrEmpty(item.Name) ? UntitledAppointment : item.Name;
 
                         // As in the week renderer, the extra arguments are unused because "<tr>"
                         // has no placeholders.
@@ -498,8 +500,8 @@ namespace Sellalin.Exchange.Web.UI
                                        : string.Empty,
                                !item.AllDay ? item.Start.ToString(TimeFormat) : "",
                                !item.AllDay ? item.End.ToString(TimeFormat) : "",
-                               Server.HtmlEncode(item.Name),
-                               Server.HtmlEncode(item.Name.Length > 27 ? item.Name.Substring(0, 27) + "..." : item.Name)
+                               Server.HtmlEncode(name),
+                               Server.HtmlEncode(name.Length > 27 ? name.Substring(0, 27) + "..." : name)
                                );
                         sb.Append("</tr>");
                     }
