@@ -236,15 +236,24 @@ public class CSModule : IHttpModule
 		   throw new ArgumentNullException("objUsrCtx");
 	   }
 
-	  FieldInfo fieldBrowserVersion = typeUserContext.GetField("browserVersion",BindingFlags.NonPublic|BindingFlags.Instance); 
-	  fieldBrowserVersion.SetValue(objUsrCtx,8);
-	  FieldInfo fieldBrowserType = typeUserContext.GetField("browserType",BindingFlags.NonPublic|BindingFlags.Instance); 
-	  fieldBrowserType.SetValue(objUsrCtx,3);
-      // The argument order must match the parameter list of LookupExperiences.
-      object[] parameters = new object[] {"Netscape",8,"Windows 2000",0,false};
-	 Object objExperiences = methLookUpExperiences.Invoke(null,parameters); 
-	  FieldInfo fieldExperiences = typeUserContext.GetField("experiences",BindingFlags.NonPublic|BindingFlags.Instance); 
-	  fieldExperiences.SetValue(objUsrCtx,objExperiences);
+	  // The user context is shared by the session's requests, so the fields change under its lock.
+	  methLockUserContext.Invoke(objUsrCtx, null);
+	  try
+	  {
+		  FieldInfo fieldBrowserVersion = typeUserContext.GetField("browserVersion",BindingFlags.NonPublic|BindingFlags.Instance); 
+		  fieldBrowserVersion.SetValue(objUsrCtx,8);
+		  FieldInfo fieldBrowserType = typeUserContext.GetField("browserType",BindingFlags.NonPublic|BindingFlags.Instance); 
+		  fieldBrowserType.SetValue(objUsrCtx,3);
+	      // The argument order must match the parameter list of LookupExperiences.
+	      object[] parameters = new object[] {"Netscape",8,"Windows 2000",0,false};
+		 Object objExperiences = methLookUpExperiences.Invoke(null,parameters); 
+		  FieldInfo fieldExperiences = typeUserContext.GetField("experiences",BindingFlags.NonPublic|BindingFlags.Instance); 
+		  fieldExperiences.SetValue(objUsrCtx,objExperiences);
+	  }
+	  finally
+	  {
+		  methUnlockUserContext.Invoke(objUsrCtx, null);
+	  }
 
 
    }
