@@ -36,7 +36,7 @@ namespace Sellalin.Exchange.Web.UI
         private string _recurrImgDesc;
         private string _recurrExImgUrl;
         private string _recurrExImgDesc;
-        private bool _isInterractive = false;
+        private bool _isInteractive = false;
 
         /// <summary>
         /// Date the active view is showing. When no view has been chosen yet, or the view is of
@@ -164,7 +164,7 @@ namespace Sellalin.Exchange.Web.UI
 
         /// <summary>
         /// Sets interactivity first, because GetMonthCaptionHtml runs inside the Month case and
-        /// reads _isInterractive. It then configures and binds exactly one view for the current
+        /// reads _isInteractive. It then configures and binds exactly one view for the current
         /// Mode.
         /// </summary>
         protected override void
@@ -306,7 +306,7 @@ namespace Sellalin.Exchange.Web.UI
 
         /// <summary>
         /// Reads the assembly-level InteractiveCalendarViewAttribute. When it is absent,
-        /// _isInterractive stays false and no onclick handlers or navigation links are emitted.
+        /// _isInteractive stays false and no onclick handlers or navigation links are emitted.
         /// </summary>
         private void SetIsInteractive()
         {
@@ -319,7 +319,7 @@ namespace Sellalin.Exchange.Web.UI
                 {
                     if (attr is InteractiveCalendarViewAttribute)
                     {
-                        this._isInterractive = ((InteractiveCalendarViewAttribute)attr).Value;
+                        this._isInteractive = ((InteractiveCalendarViewAttribute)attr).Value;
                         break;
                     }
                 }
@@ -351,7 +351,7 @@ namespace Sellalin.Exchange.Web.UI
             // Prev Chevron
             navigationLink = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}",
                                            prevMonthDay.Year, prevMonthDay.Month, prevMonthDay.Day);
-            if (this._isInterractive)
+            if (this._isInteractive)
             {
                 // The description goes into both title and alt and is HTML-encoded. The image URL
                 // is inserted as given.
@@ -369,7 +369,7 @@ namespace Sellalin.Exchange.Web.UI
             navigationLink = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}",
                                            nextMonthDay.Year, nextMonthDay.Month, nextMonthDay.Day);
 
-            if (this._isInterractive)
+            if (this._isInteractive)
             {
                 sb.AppendFormat(CultureInfo.InvariantCulture,
                             "<a onclick=\"return onClkD({0});\" title=\"{1}\" href=\"{2}\"><img alt=\"{1}\" src=\"{3}\"/></a>",
@@ -424,7 +424,7 @@ namespace Sellalin.Exchange.Web.UI
                                     + Server.HtmlEncode("{5}")
                                     + "</a></td>",
                             "#",
-                            this._isInterractive ?
+                            this._isInteractive ?
                                 string.Format(CultureInfo.CurrentCulture,"onclick=\"return onClkM('{0}')\"", HttpUtility.UrlEncode(item.Id))
                                     : string.Empty,
 
@@ -495,7 +495,7 @@ namespace Sellalin.Exchange.Web.UI
                                             + "</div>"
                                             + "</a></td>",
                                "#",
-                               this._isInterractive ?
+                               this._isInteractive ?
                                    string.Format(CultureInfo.CurrentCulture, "onclick=\"return onClkM('{0}')\"", HttpUtility.UrlEncode(item.Id))
                                        : string.Empty,
                                !item.AllDay ? item.Start.ToString(TimeFormat) : "",
@@ -621,7 +621,7 @@ namespace Sellalin.Exchange.Web.UI
                             + " id=\"lnkOpnAppt\">"
                             + "{7}<b>{4}</b> <i>{5}</i>{6}</a></td>",
                            "#",
-                           this._isInterractive ?
+                           this._isInteractive ?
                                 string.Format(CultureInfo.CurrentCulture, "onclick=\"return onClkM('{0}')\"", HttpUtility.UrlEncode(item.Id))
                                     : string.Empty,
 
@@ -756,7 +756,7 @@ namespace Sellalin.Exchange.Web.UI
                 }
 
                 string navigationLink;
-                if (this._isInterractive)
+                if (this._isInteractive)
                 {
                     // prev nav
                     navigationLink =

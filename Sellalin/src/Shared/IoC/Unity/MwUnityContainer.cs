@@ -30,19 +30,19 @@ namespace Sellalin.Shared.IoC.Unity
       try
       {
         // Used when the executing assembly carries no UnityConfigAttribute.
-        string sectioName = "unity";
+        string sectionName = "unity";
         
         Assembly assembly = Assembly.GetExecutingAssembly();
         Object[] attributes = Attribute.GetCustomAttributes(assembly, typeof(UnityConfigAttribute), false);
         if (attributes != null && attributes.Length > 0)
         {
           // Only the first attribute found is used.
-          sectioName = ((UnityConfigAttribute)attributes[0]).SectionName;
+          sectionName = ((UnityConfigAttribute)attributes[0]).SectionName;
         }
 
         instance = new UnityContainer();
         UnityConfigurationSection section
-          = (UnityConfigurationSection)ConfigurationManager.GetSection(sectioName);
+          = (UnityConfigurationSection)ConfigurationManager.GetSection(sectionName);
         // Only the "logging" container is configured. A missing section makes GetSection return
         // null, and the throw here is caught below.
         section.Containers["logging"].Configure(instance);

@@ -26,7 +26,7 @@ namespace Sellalin.Exchange.Web.UI.Print
     /// Runs on every removal, whether by expiry, memory pressure or Remove, so the count drops for
     /// each entry that Add stored.
     /// </summary>
-    public void RemovedCallback(string k, object v, CacheItemRemovedReason r)
+    public void RemovedCallback(string key, object value, CacheItemRemovedReason reason)
     {
       lock (_lock)
       {

@@ -88,7 +88,7 @@ namespace Sellalin.Exchange.Web.UI.Print
         Bitmap errBmp = null;
         try
         {
-          errBmp = this.BuilErrorImage(this.lblError.Text, this.lblErrorDetail.Text);
+          errBmp = this.BuildErrorImage(this.lblError.Text, this.lblErrorDetail.Text);
 
           // Drops any buffered HTML so the response body holds only the image bytes.
           this.Response.Clear();
@@ -126,9 +126,9 @@ namespace Sellalin.Exchange.Web.UI.Print
     /// 14 pt heading at (50,2) and the 10 pt detail at (50,24), so text starts to the right of the
     /// icon.
     /// </summary>
-    protected System.Drawing.Bitmap BuilErrorImage( String errorMsg, String errDetail )
+    protected System.Drawing.Bitmap BuildErrorImage( String errorMsg, String errDetail )
     {
-      Shared.Utils.LogUtil.Log(Logging.LoggingLevel.FULL, "MwCalendarPrintError.BuilErrorImage", "method start");
+      Shared.Utils.LogUtil.Log(Logging.LoggingLevel.FULL, "MwCalendarPrintError.BuildErrorImage", "method start");
 
       Bitmap ret = new Bitmap(MwCalendarPrintSettings.Settings.RenderImgWidth, 39);
       lock (drawLock)
@@ -145,22 +145,22 @@ namespace Sellalin.Exchange.Web.UI.Print
           float left = 50;
           float top = 2;
 
-          using (StringFormat dft = new StringFormat())
+          using (StringFormat stringFormat = new StringFormat())
           {
-            using (System.Drawing.Font font2 = new Font("Arial", 14))
+            using (System.Drawing.Font headingFont = new Font("Arial", 14))
             {
-              gr.DrawString(errorMsg, font2, brush, left, top, dft);
+              gr.DrawString(errorMsg, headingFont, brush, left, top, stringFormat);
             }
             top += 22;
-            using (System.Drawing.Font font1 = new Font("Arial", 10))
+            using (System.Drawing.Font detailFont = new Font("Arial", 10))
             {
-              gr.DrawString(errDetail, font1, brush, left, top, dft);
+              gr.DrawString(errDetail, detailFont, brush, left, top, stringFormat);
             }
           }
         }
       }
 
-      Shared.Utils.LogUtil.Log(Logging.LoggingLevel.FULL, "MwCalendarPrintError.BuilErrorImage", "method end");
+      Shared.Utils.LogUtil.Log(Logging.LoggingLevel.FULL, "MwCalendarPrintError.BuildErrorImage", "method end");
 
       return ret;
     }

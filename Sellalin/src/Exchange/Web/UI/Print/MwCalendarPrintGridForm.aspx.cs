@@ -93,7 +93,7 @@ namespace Sellalin.Exchange.Web.UI.Print
                 base.OnError(e);
             }
 
-            LogUtil.Log(LoggingLevel.PERFORMANCE, "MwCalendarPrintWebForm.OnError", "method end");
+            LogUtil.Log(LoggingLevel.PERFORMANCE, "MwCalendarPrintGridForm.OnError", "method end");
 
         }
         #endregion

@@ -269,7 +269,7 @@ namespace Sellalin.Exchange.Web.UI.Print
                 }
                 else if (ResponseContentType.Jpeg == responseType)
                 {
-                    using (StreamedImage image = this.DoWork4())
+                    using (StreamedImage image = this.RenderHtmlToImage())
                     {
                         if (PageOrientationType.Landscape == pageOrientation)
                         {
@@ -306,9 +306,9 @@ namespace Sellalin.Exchange.Web.UI.Print
         /// Renders htmlOutput to an image under both throttles. A full queue throws at once; no
         /// slot within the wait time throws after waiting.
         /// </summary>
-        private StreamedImage DoWork4()
+        private StreamedImage RenderHtmlToImage()
         {
-            LogUtil.Log(LoggingLevel.Debug, "MwCalendarPrintWebForm.DoWork4", "method start");
+            LogUtil.Log(LoggingLevel.Debug, "MwCalendarPrintWebForm.RenderHtmlToImage", "method start");
             StreamedImage img = null;
 
             if (MwCalendarPrintWebForm.countedSemaphore.WaitOne(0, false))
