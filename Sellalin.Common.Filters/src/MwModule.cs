@@ -367,8 +367,7 @@ namespace Sellalin.Common.Filters
             {
                 Trace.WriteLineIf(traceSwitch.TraceVerbose, String.Format("[MwModule::GetUserContextTimeZone] context is null " +
                                                                               "return local timezone"));
-                System.TimeZone localZone = System.TimeZone.CurrentTimeZone;
-                tz = localZone.StandardName;
+                tz = System.TimeZone.CurrentTimeZone.StandardName;
             }
             else
             {

@@ -37,8 +37,7 @@ namespace Sellalin.Shared.Utils
     /// </summary>
     public TimeZoneInfo GetTimeZoneInfo(string timeZoneName)
     {
-      TimeZoneInfo ret = null;
-      ret = Array.Find(zones, delegate(TimeZoneInfo zone)
+      return Array.Find(zones, delegate(TimeZoneInfo zone)
         {
           return 
             String.Equals(zone.KeyName, timeZoneName) || 
@@ -46,8 +45,6 @@ namespace Sellalin.Shared.Utils
             String.Equals(zone.DaylightName, timeZoneName);
         }
       );
-
-      return ret; 
     } 
 
   }

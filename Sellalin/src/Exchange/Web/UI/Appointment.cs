@@ -175,8 +175,7 @@ namespace Sellalin.Exchange.Web.UI
       // End's date. For End = Tue 10:00 the stop is Wed 00:00.
       if( this.End < iterationEnd )
       {
-        DateTime endOfItem = this.End;
-        iterationEnd = new DateTime( endOfItem.Year, this.End.Month, this.End.Day ).AddDays( 1 );
+        iterationEnd = new DateTime( this.End.Year, this.End.Month, this.End.Day ).AddDays( 1 );
       }
 
       // start is after this period or end is before this period -> not our concern
@@ -192,7 +191,7 @@ namespace Sellalin.Exchange.Web.UI
           // Wed, gets 00:00 to 00:00, and adds nothing for that day.
           if( !( appPortion.StartPortion == appPortion.EndPortion ) )
           {
-            result.Add( Portion( iterationStart ) );
+            result.Add( appPortion );
           }
           iterationStart = iterationStart.AddDays( 1 );
         } while( iterationStart < iterationEnd );

@@ -149,10 +149,6 @@ namespace Sellalin.Exchange.Web.UI
         {
             base.OnLoad(e);
 
-            var now = DateTime.Now;
-
-            var date = new DateTime(now.Year, now.Month, now.Day);
-
             if (this.Tz != null)
             {
                 //if selectedDate is local data then convert it to utc date
@@ -549,8 +545,8 @@ namespace Sellalin.Exchange.Web.UI
                                                 : "Busy";
                         appointment.Isallday = calItem.IsAllDayEventSpecified ? calItem.IsAllDayEvent : false;
                         appointment.Isprivate = (calItem.SensitivitySpecified && SensitivityChoicesType.Private == calItem.Sensitivity);
-                        appointment.IsMeeting = calItem.IsMeetingSpecified ? calItem.IsMeeting : false; ;
-                        appointment.IsRecurring = calItem.IsRecurringSpecified ? calItem.IsRecurring : false; ;
+                        appointment.IsMeeting = calItem.IsMeetingSpecified ? calItem.IsMeeting : false;
+                        appointment.IsRecurring = calItem.IsRecurringSpecified ? calItem.IsRecurring : false;
                         appointment.HasAttachments = calItem.HasAttachmentsSpecified
                                                          ? calItem.HasAttachments
                                                          : false;
@@ -671,8 +667,7 @@ namespace Sellalin.Exchange.Web.UI
                     }
                     else if (itemResultMessage.ResponseClass == ResponseClassType.Success)
                     {
-                        ConvertIdResponseMessageType convertIdResult = itemResultMessage;
-                        var alternateId = convertIdResult.AlternateId as AlternateIdType;
+                        var alternateId = itemResultMessage.AlternateId as AlternateIdType;
                         result[i] = alternateId.Id;
 
                         Sellalin.Shared.Utils.LogUtil.Log(LoggingLevel.Debug, "MwCalendarViewBaseControl.ConvertId", string.Format("success: Converted to owa - Identifier: {0}\r\nMailbox: {1}", alternateId.Id, mailbox));

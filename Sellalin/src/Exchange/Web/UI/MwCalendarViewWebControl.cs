@@ -51,13 +51,13 @@ namespace Sellalin.Exchange.Web.UI
                     // The day and week views read VisibleDate through ScheduleDataBoundControl,
                     // but the month view keeps it on its inner Calendar.
                     if (_activeView is ScheduleDayView)
-                        return ((ScheduleDataBoundControl)(ScheduleDayView)_activeView).VisibleDate;
+                        return ((ScheduleDayView)_activeView).VisibleDate;
                     else if (_activeView is ScheduleMonthView)
                         return ((ScheduleMonthView)_activeView).Calendar.VisibleDate;
                     else if (_activeView is ScheduleWeekView)
-                        return ((ScheduleDataBoundControl)(ScheduleWeekView)_activeView).VisibleDate;
+                        return ((ScheduleWeekView)_activeView).VisibleDate;
                     else if (_activeView is ScheduleWeek2ColumnView)
-                        return ((ScheduleDataBoundControl)(ScheduleWeek2ColumnView)_activeView).VisibleDate;
+                        return ((ScheduleWeek2ColumnView)_activeView).VisibleDate;
                 }
                 return new DateTime(1, 1, 1);
             }
@@ -402,7 +402,6 @@ namespace Sellalin.Exchange.Web.UI
 
                     foreach (ScheduleItem item in e.ScheduleItems)
                     {
-                        string status = "mwEvtStBusy";
                         string name = String.IsNullOrEmpty(item.Name) ? UntitledAppointment : item.Name;
 
                         // The format string has no placeholders, so the class arguments are
@@ -475,7 +474,6 @@ namespace Sellalin.Exchange.Web.UI
 
                     foreach (ScheduleItem item in e.ScheduleItems)
                     {
-                        string status = "mwEvtStBusy";
                         string name = String.IsNullOrEmpty(item.Name) ? UntitledAppointment : item.Name;
 
                         // As in the week renderer, the extra arguments are unused because "<tr>"
@@ -542,7 +540,7 @@ namespace Sellalin.Exchange.Web.UI
                 bool isRecur = (bool)item.PropBag["IsRecurring"];
                 string recurrType = (string)item.PropBag["RecurrenceType"];
                 // Flag icons are needed when any of the three properties is set.
-                bool showFlags = isPrivate || hasAttachments || isRecur ? true : false;
+                bool showFlags = isPrivate || hasAttachments || isRecur;
 
                 // content height is -2 to offset the cell border size
                 double h = cell.Height.Value - 2;

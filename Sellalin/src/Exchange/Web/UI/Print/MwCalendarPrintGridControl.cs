@@ -51,7 +51,6 @@ namespace Sellalin.Exchange.Web.UI.Print
         {
             public int Compare(object x, object y)
             {
-                int result = 0;
                 // A null on either side sorts first, even when both are null.
                 if (x == null || y == null)
                 {
@@ -65,9 +64,7 @@ namespace Sellalin.Exchange.Web.UI.Print
                 System.DateTime bStart = b.StartPortion;
                 System.DateTime aDate = new System.DateTime(aStart.Year, aStart.Month, aStart.Day);
                 System.DateTime bDate = new System.DateTime(bStart.Year, bStart.Month, bStart.Day);
-                result = aDate.CompareTo(bDate);
- 
-                return result;
+                return aDate.CompareTo(bDate);
             }
         }
 
